@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -136,7 +137,7 @@ namespace MHLab.Patch.Core.Serializing
     {
         private readonly string text;
 
-        public JsonNumber(long value) : this(value.ToString(System.Globalization.CultureInfo.InvariantCulture)) {
+        public JsonNumber(long value) : this(value.ToString(CultureInfo.InvariantCulture)) {
         }
 
         public JsonNumber(string text) {
