@@ -35,15 +35,16 @@ foreach (var file in files) {
     existingFilesMap[GameFileHashMap.GetExistingFilesMapKey(settings, fileSystem, entry.RelativePath)] = info;
 }
 
+var manifest = build.ToArray();
 var mapPath = GameFileHashMap.GetPath(gameRoot);
 var map = GameFileHashMap.TryLoad(mapPath);
-Console.WriteLine("map satisfies build: " + (map != null && map.MatchesBuild(build.ToArray())));
+Console.WriteLine("map satisfies build: " + (map != null && map.MatchesBuild(manifest)));
 
 var repairNeeded = GameFileHashMap.VerifyDiskAgainstManifestAndRefreshMap(
     gameRoot,
     "local",
     map ?? new GameFileHashMap(),
-    build.ToArray(),
+    manifest,
     settings,
     fileSystem,
     existingFilesMap,
@@ -51,8 +52,8 @@ var repairNeeded = GameFileHashMap.VerifyDiskAgainstManifestAndRefreshMap(
     Console.WriteLine);
 Console.WriteLine("repair needed: " + repairNeeded);
 if (repairNeeded) {
-    GameFileHashMap.WriteFromBuildDefinition(gameRoot, build.ToArray());
-    Console.WriteLine("recorded " + build.Count + " rows in " + mapPath);
+    GameFileHashMap.WriteFromBuildDefinition(gameRoot, manifest);
+    Console.WriteLine("recorded " + manifest.Length + " rows in " + mapPath);
 }
 
 Console.WriteLine("download workers: " + DownloadWorkerCount.Recommended());
