@@ -226,7 +226,7 @@ namespace MHLab.Patch.Core.Client
             Action<int, int, string> onProgress = null,
             Action<string> log = null) {
             var total = 0;
-            Action<string> L = delegate(string m) {
+            Action<string> WriteLog = delegate(string m) {
                 if (log != null) {
                     log(m);
                 }
@@ -247,23 +247,23 @@ namespace MHLab.Patch.Core.Client
                 || settings == null
                 || fileSystem == null
                 || existingFilesMap == null) {
-                L("VerifyDisk: abort bad args (gameRoot/map/manifest/settings/fileSystem/existingFilesMap null)");
+                WriteLog("VerifyDisk: abort bad args (gameRoot/map/manifest/settings/fileSystem/existingFilesMap null)");
                 return true;
             }
 
             total = manifest.Length;
             if (total == 0) {
-                L("VerifyDisk: manifest empty — return OK (no rows)");
+                WriteLog("VerifyDisk: manifest empty — return OK (no rows)");
                 return false;
             }
 
-            var p = GetPath(gameRoot);
+            var mapPath = GetPath(gameRoot);
             var dirty = false;
             var gameBase = settings.GetGamePath();
-            L(
+            WriteLog(
                 "VerifyDisk: start entries=" + total
                 + " gameRoot=" + gameRoot
-                + " mapFile=" + p + " "
+                + " mapFile=" + mapPath + " "
                 + "map.Rows=" + map.Files.Count
                 + " versionLabel=" + versionLabel
                 + " gameBase=" + gameBase + " "
@@ -288,7 +288,7 @@ namespace MHLab.Patch.Core.Client
                 var key = NormalizePath(relPath);
 
                 if (!map.Files.ContainsKey(key)) {
-                    L("VerifyDisk: FAIL no map row for manifest key=" + key + " idx=" + i);
+                    WriteLog("VerifyDisk: FAIL no map row for manifest key=" + key + " idx=" + i);
                     return true;
                 }
 
@@ -297,7 +297,7 @@ namespace MHLab.Patch.Core.Client
                 if (string.IsNullOrEmpty(scanKey)
                     || !existingFilesMap.TryGetValue(scanKey, out scanInfo)
                     || scanInfo == null) {
-                    L(
+                    WriteLog(
                         "VerifyDisk: FAIL ExistingFilesMap miss idx=" + i + " rel=" + relPath
                         + " scanKey=" + (scanKey ?? "(null)") + " "
                         + "emptyScanKey=" + string.IsNullOrEmpty(scanKey));
@@ -313,7 +313,7 @@ namespace MHLab.Patch.Core.Client
                 }
 
                 if (scanDriftLog < 8) {
-                    L(
+                    WriteLog(
                         "VerifyDisk: drift idx=" + i + " rel=" + relPath + " sizeOk=" + okSize + " lwOk=" + okTime + " "
                         + "diskSize=" + scanInfo.Size + " manifestSize=" + file.Size + " "
                         + "scanLw=" + scanInfo.LastWriting.ToString("O") + " manifestLw=" + file.LastWriting.ToString("O"));
@@ -322,7 +322,7 @@ namespace MHLab.Patch.Core.Client
 
                 var path = fileSystem.CombinePaths(gameBase, relPath);
                 if (!fileSystem.FileExists(path)) {
-                    L("VerifyDisk: FAIL file missing after drift idx=" + i + " rel=" + relPath + " path=" + path.FullPath);
+                    WriteLog("VerifyDisk: FAIL file missing after drift idx=" + i + " rel=" + relPath + " path=" + path.FullPath);
                     return true;
                 }
 
@@ -330,7 +330,7 @@ namespace MHLab.Patch.Core.Client
                 try {
                     actual = fileSystem.GetFileInfo(path);
                 } catch (Exception ex) {
-                    L("VerifyDisk: FAIL GetFileInfo idx=" + i + " rel=" + relPath + " " + ex.GetType().Name + ": " + ex.Message);
+                    WriteLog("VerifyDisk: FAIL GetFileInfo idx=" + i + " rel=" + relPath + " " + ex.GetType().Name + ": " + ex.Message);
                     return true;
                 }
 
@@ -338,14 +338,14 @@ namespace MHLab.Patch.Core.Client
                 try {
                     actualHash = Hashing.GetFileHash(path.FullPath, fileSystem) ?? string.Empty;
                 } catch (Exception ex) {
-                    L("VerifyDisk: FAIL GetFileHash idx=" + i + " rel=" + relPath + " " + ex.GetType().Name + ": " + ex.Message);
+                    WriteLog("VerifyDisk: FAIL GetFileHash idx=" + i + " rel=" + relPath + " " + ex.GetType().Name + ": " + ex.Message);
                     return true;
                 }
 
                 hashed++;
                 var expected = file.Hash ?? string.Empty;
                 if (!string.Equals(actualHash, expected, StringComparison.Ordinal)) {
-                    L(
+                    WriteLog(
                         "VerifyDisk: FAIL hash mismatch idx=" + i + " rel=" + relPath + " expectedPrefix="
                         + (file.Hash != null && file.Hash.Length > 12 ? file.Hash.Substring(0, 12) : file.Hash)
                         + "… " + "actualPrefix=" + (actualHash.Length > 12 ? actualHash.Substring(0, 12) : actualHash) + "…");
@@ -371,11 +371,11 @@ namespace MHLab.Patch.Core.Client
             onProgress?.Invoke(total, total, string.Empty);
 
             if (dirty) {
-                map.Save(p);
-                L("VerifyDisk: saved map (dirty) path=" + p);
+                map.Save(mapPath);
+                WriteLog("VerifyDisk: saved map (dirty) path=" + mapPath);
             }
 
-            L(
+            WriteLog(
                 "VerifyDisk: OK fastSkip=" + fastSkipped + " hashed=" + hashed + " skippedNullPath=" + skippedNullPath + " "
                 + "dirtySaved=" + dirty + " repairNeeded=false");
             return false;
