@@ -263,11 +263,11 @@ namespace MHLab.Patch.Core.Client
             WriteLog(
                 "VerifyDisk: start entries=" + total
                 + " gameRoot=" + gameRoot
-                + " mapFile=" + mapPath + " "
-                + "map.Rows=" + map.Files.Count
+                + " mapFile=" + mapPath
+                + " map.Rows=" + map.Files.Count
                 + " versionLabel=" + versionLabel
-                + " gameBase=" + gameBase + " "
-                + "ExistingFilesMap.Count=" + existingFilesMap.Count);
+                + " gameBase=" + gameBase
+                + " ExistingFilesMap.Count=" + existingFilesMap.Count);
 
             onProgress?.Invoke(0, total, string.Empty);
 
@@ -299,8 +299,8 @@ namespace MHLab.Patch.Core.Client
                     || scanInfo == null) {
                     WriteLog(
                         "VerifyDisk: FAIL ExistingFilesMap miss idx=" + i + " rel=" + relPath
-                        + " scanKey=" + (scanKey ?? "(null)") + " "
-                        + "emptyScanKey=" + string.IsNullOrEmpty(scanKey));
+                        + " scanKey=" + (scanKey ?? "(null)")
+                        + " emptyScanKey=" + string.IsNullOrEmpty(scanKey));
                     return true;
                 }
 
@@ -314,9 +314,9 @@ namespace MHLab.Patch.Core.Client
 
                 if (scanDriftLog < 8) {
                     WriteLog(
-                        "VerifyDisk: drift idx=" + i + " rel=" + relPath + " sizeOk=" + okSize + " lwOk=" + okTime + " "
-                        + "diskSize=" + scanInfo.Size + " manifestSize=" + file.Size + " "
-                        + "scanLw=" + scanInfo.LastWriting.ToString("O") + " manifestLw=" + file.LastWriting.ToString("O"));
+                        "VerifyDisk: drift idx=" + i + " rel=" + relPath + " sizeOk=" + okSize + " lwOk=" + okTime
+                        + " diskSize=" + scanInfo.Size + " manifestSize=" + file.Size
+                        + " scanLw=" + scanInfo.LastWriting.ToString("O") + " manifestLw=" + file.LastWriting.ToString("O"));
                     scanDriftLog++;
                 }
 
@@ -348,7 +348,7 @@ namespace MHLab.Patch.Core.Client
                     WriteLog(
                         "VerifyDisk: FAIL hash mismatch idx=" + i + " rel=" + relPath + " expectedPrefix="
                         + (file.Hash != null && file.Hash.Length > 12 ? file.Hash.Substring(0, 12) : file.Hash)
-                        + "… " + "actualPrefix=" + (actualHash.Length > 12 ? actualHash.Substring(0, 12) : actualHash) + "…");
+                        + "… actualPrefix=" + (actualHash.Length > 12 ? actualHash.Substring(0, 12) : actualHash) + "…");
                     return true;
                 }
 
@@ -357,7 +357,7 @@ namespace MHLab.Patch.Core.Client
                     Size = actual.Size,
                     LastWriting = actual.LastWriting,
                     Attributes = actual.Attributes,
-                    Hash = (file.Hash ?? string.Empty),
+                    Hash = file.Hash ?? string.Empty,
                 };
                 BuildDefinitionEntry cur;
                 if (!map.Files.TryGetValue(key, out cur) || !ManifestRowsEquivalent(cur, fresh)) {
@@ -376,8 +376,8 @@ namespace MHLab.Patch.Core.Client
             }
 
             WriteLog(
-                "VerifyDisk: OK fastSkip=" + fastSkipped + " hashed=" + hashed + " skippedNullPath=" + skippedNullPath + " "
-                + "dirtySaved=" + dirty + " repairNeeded=false");
+                "VerifyDisk: OK fastSkip=" + fastSkipped + " hashed=" + hashed + " skippedNullPath=" + skippedNullPath
+                + " dirtySaved=" + dirty + " repairNeeded=false");
             return false;
         }
 
